@@ -83,6 +83,7 @@ namespace DbUp.Helpers
                 using (AutoResetEvent outputWaitHandle = new AutoResetEvent(false))
                 using (AutoResetEvent errorWaitHandle = new AutoResetEvent(false))
                 {
+                    var errors = new System.Text.StringBuilder();
                     // A null Data value marks the end of the stream, and the wait handles let the
                     // code below wait until all output has been printed.
                     DataReceivedEventHandler outputHandler = null;
@@ -110,6 +111,7 @@ namespace DbUp.Helpers
                         }
                         else
                         {
+                            errors.AppendLine(e.Data);
                             Console.ForegroundColor = ConsoleColor.Red;
                             Console.WriteLine(e.Data);
                         }
@@ -137,9 +139,9 @@ namespace DbUp.Helpers
                         {
                             Console.ForegroundColor = ConsoleColor.Red;
                             Console.WriteLine("sqlcmd exited with errors!!!!!");
-                            throw new Exception(string.Format("Failed to run script '{0}'- sqcmd exited with code '{1}'",
+                            throw new Exception(string.Format("Failed to run script '{0}'- sqcmd exited with code '{1}': {2}",
                                                               scriptFile,
-                                                              sqlCmd.ExitCode));
+                                                              sqlCmd.ExitCode, errors));
 
                         }
                         Console.ForegroundColor = ConsoleColor.Green;

@@ -1,0 +1,6 @@
+namespace DbUp.Engine
+{
+    public interface IScriptPreprocessor
+    {
+    }
+}
