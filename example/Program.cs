@@ -1,0 +1,12 @@
+using DbUp.Helpers;
+
+namespace Example
+{
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+            PredefinedDeploy.Deploy(args);
+        }
+    }
+}

@@ -1,0 +1,4 @@
+CREATE DATABASE [$(DatabaseName)]
+GO
+USE [$(DatabaseName)]
+GO
