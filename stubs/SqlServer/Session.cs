@@ -36,9 +36,14 @@ namespace SqlServerStandIn
             return Path.Combine(folder, name.ToLowerInvariant() + ".db");
         }
 
+        private bool Exists(string name)
+        {
+            return name.Equals("master", StringComparison.OrdinalIgnoreCase) || File.Exists(FileOf(name));
+        }
+
         public void Use(string name)
         {
-            if (!name.Equals("master", StringComparison.OrdinalIgnoreCase) && !File.Exists(FileOf(name)))
+            if (!Exists(name))
                 throw new Exception(string.Format("Cannot open database \"{0}\": it does not exist.", name));
             Dispose();
             inTransaction = false;
@@ -94,7 +99,7 @@ namespace SqlServerStandIn
                         Flush(pending, parameters, reply);
                         var name = match.Groups[3].Value;
                         var command = match.Groups[1].Value.ToUpperInvariant();
-                        var exists = name.ToLowerInvariant() == "master" || File.Exists(FileOf(name));
+                        var exists = Exists(name);
                         if (command == "USE") Use(name);
                         else if ((command == "CREATE") == exists)
                             throw new Exception(string.Format("Database '{0}' {1}.", name, exists ? "already exists" : "does not exist"));
