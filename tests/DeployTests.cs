@@ -78,6 +78,12 @@ namespace Tests
             Deploy("Older", "-buildversion", "1.0.0.3");
             Assert.Contains("No schema versions were found that matched [1.0.0.4]", Deploy("Older", "-buildversion", "1.0.0.4", "-rollbacktopreviousbuild", "true"));
             Assert.Equal(2, Server.Count("Older", Tables));
+            // 0002's undo fails without Orders: the rollback throws and keeps the rest.
+            Server.Query("Older", "DROP TABLE Orders");
+            Assert.StartsWith("Execute Result: ", Assert.Throws<Exception>(() => Deploy("Older", "-buildversion", "1.0.0.2")).Message);
+            Assert.Equal(1, Server.Count("Older", Tables));
+            Assert.Equal(2, Server.Count("Older", "SchemaVersions"));
+            Server.Query("Older", "CREATE TABLE Orders (Id int, CustomerId int)");
             // 0002's undo reads Customers, which 0001's undo drops.
             Deploy("Older", "-buildversion", "1.0.0.2");
             Assert.Equal(0, Server.Count("Older", Tables));

@@ -105,11 +105,14 @@ namespace DbUp.Helpers
                     dbUpResult.NewVersionNumber = version;
                 }
 
-                // Either a downgrade or an upgrade runs, never both. A downgrade result is not
-                // checked here, so a failed rollback does not throw.
+                // Either a downgrade or an upgrade runs, never both, and either throws when it fails.
                 if (dbUpResult.IsDownGradeRequired())
                 {
-                    dbUpResult.PerformDownUpgrade();
+                    var downResult = dbUpResult.PerformDownUpgrade();
+                    if (!downResult.Successful)
+                    {
+                        throw new Exception(string.Format("Execute Result: {0}", downResult.Error), downResult.Error);
+                    }
                 }
                 else
                 {
