@@ -41,6 +41,12 @@ namespace Tests
             Assert.Equal("/data", Server.Query("Runner", "SELECT Value FROM Paths"));
             var error = Assert.Throws<Exception>(() => runner.Execute(Script("SELECT * FROM Missing"), server, "Runner", null, null, null, null));
             Assert.Contains("no such table: Missing", error.Message);
+            var hanging = Script("#!/bin/sh\nsleep 300");
+            File.SetUnixFileMode(hanging, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            Server.Configure("Runner", sqlcmd: hanging);
+            error = Assert.Throws<Exception>(() => runner.Execute(Script(""), server, "Runner", null, null, null, null));
+            Assert.Contains("did not finish", error.Message);
+            Server.Configure("Runner");
         }
 
         [Fact]

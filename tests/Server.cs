@@ -53,14 +53,15 @@ namespace Tests
         }
 
         /// <summary>
-        /// A configuration whose second connection string, named as given, points at the database.
+        /// A configuration whose second connection string, named as given, points at the database,
+        /// and whose sqlcmd is the stand-in, or the program given.
         /// </summary>
-        public static string Configure(string database, string name = "Build-CIServer")
+        public static string Configure(string database, string name = "Build-CIServer", string sqlcmd = "sqlcmd")
         {
             File.WriteAllText(ConfigFile, string.Format(
                 @"<configuration><connectionStrings><add name=""Reporting"" connectionString=""{0}"" /><add name=""{1}"" connectionString=""{2}"" /></connectionStrings>
 <appSettings><add key=""sqlcmd"" value=""{3}"" /></appSettings></configuration>",
-                ConnectionString("Reporting"), name, ConnectionString(database), Path.Combine(AppContext.BaseDirectory, "sqlcmd")));
+                ConnectionString("Reporting"), name, ConnectionString(database), Path.Combine(AppContext.BaseDirectory, sqlcmd)));
             ConfigurationManager.RefreshSection("connectionStrings");
             ConfigurationManager.RefreshSection("appSettings");
             return ConnectionString(database);

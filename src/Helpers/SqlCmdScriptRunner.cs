@@ -129,8 +129,8 @@ namespace DbUp.Helpers
                     Console.ForegroundColor = ConsoleColor.Yellow;
                     Console.WriteLine("Waiting for sqlcmd to exit");
                     Console.ForegroundColor = ConsoleColor.White;
-                    // Each wait has a two-minute limit. If any of them times out, this block is
-                    // skipped and no exception is thrown even though sqlcmd may still be running.
+                    // Each wait has a two-minute limit. If any of them times out, sqlcmd is killed
+                    // and the run fails.
                     if (sqlCmd.WaitForExit(120000) &&
                         outputWaitHandle.WaitOne(120000) &&
                         errorWaitHandle.WaitOne(120000))
@@ -146,6 +146,14 @@ namespace DbUp.Helpers
                         }
                         Console.ForegroundColor = ConsoleColor.Green;
                         Console.WriteLine("sqlcmd exited no errors...");
+                    }
+                    else
+                    {
+                        // Reading stops first, so no handler signals a wait handle disposed below.
+                        sqlCmd.CancelOutputRead();
+                        sqlCmd.CancelErrorRead();
+                        sqlCmd.Kill(true);
+                        throw new Exception(string.Format("Failed to run script '{0}'- sqlcmd did not finish within two minutes", scriptFile));
                     }
                     Console.ForegroundColor = ConsoleColor.White;
                 }
