@@ -33,7 +33,7 @@ namespace DbUp.Engine
 
                 // The runner gets its own connection factory built from the captured string, so it
                 // does not depend on the connection disposed at the end of this block.
-                sqlCmdRunner = new SqlCmdScriptRunner(() => new SqlConnection(connection.ConnectionString));
+                sqlCmdRunner = new SqlCmdScriptRunner(() => new SqlConnection(connectionString));
             }
         }
 
@@ -119,6 +119,10 @@ END");
                 configuration.Log.WriteError("Upgrade failed due to an unexpected exception:\r\n{0}", ex.ToString());
                 return new DatabaseUpgradeResult(executed, false, ex);
             }
+            finally
+            {
+                File.Delete(masterScriptPath);
+            }
         }
 
         /// <summary>
@@ -191,6 +195,10 @@ END");
             {
                 configuration.Log.WriteError("Upgrade failed due to an unexpected exception:\r\n{0}", ex.ToString());
                 return new DatabaseUpgradeResult(executed, false, ex);
+            }
+            finally
+            {
+                File.Delete(masterScriptPath);
             }
         }
 
