@@ -94,9 +94,9 @@ namespace DbUp.Helpers
         /// </summary>
         internal class TraceLog : DbUp.Engine.Output.IUpgradeLog
         {
-            #region Nested Type: FooDisposable
+            #region Nested Type: NoOpDisposable
 
-            public class FooDisposable : IDisposable
+            public class NoOpDisposable : IDisposable
             {
                 #region IDisposable Members
 
@@ -128,7 +128,7 @@ namespace DbUp.Helpers
 
             public IDisposable Indent()
             {
-                return new FooDisposable();
+                return new NoOpDisposable();
             }
 
             #endregion

@@ -15,7 +15,7 @@ namespace DbUp.Helpers
         /// </summary>
         public static void Deploy(string[] args)
         {
-            var version = TryGetAurgument(args, "-buildversion");
+            var version = TryGetArgument(args, "-buildversion");
 
             var currentVersion = new Version("1.0.0.0");
             if (string.IsNullOrWhiteSpace(version))
@@ -73,7 +73,7 @@ namespace DbUp.Helpers
                     .LogToConsole()
                     .Build();
 
-                var tryRevert = TryGetAurgument(args, "-rollbacktopreviousbuild");
+                var tryRevert = TryGetArgument(args, "-rollbacktopreviousbuild");
                 if (!string.IsNullOrWhiteSpace(tryRevert) && tryRevert.Trim().Equals("true", StringComparison.InvariantCultureIgnoreCase))
                 {
                     var currentCurrent = dbUpResult.GetCurrentVersion();
@@ -142,7 +142,7 @@ namespace DbUp.Helpers
             }
         }
 
-        private static string TryGetAurgument(string[] args, string key)
+        private static string TryGetArgument(string[] args, string key)
         {
             if (args == null || args.Length == 0) return null;
             for (var i = 0; i < args.Length; i++)

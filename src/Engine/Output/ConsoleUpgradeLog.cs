@@ -22,7 +22,7 @@ namespace DbUp.Engine.Output
 
         public IDisposable Indent()
         {
-            return new DatabasePrepare.TraceLog.FooDisposable();
+            return new DatabasePrepare.TraceLog.NoOpDisposable();
         }
     }
 }
