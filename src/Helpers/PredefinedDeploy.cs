@@ -49,7 +49,7 @@ namespace DbUp.Helpers
                         }
                         else
                         {
-                            throw new Exception(string.Format("_Baseline.sql could not be loaded!"));
+                            throw new Exception("_Baseline.sql could not be loaded!");
                         }
                     }
 
@@ -67,7 +67,7 @@ namespace DbUp.Helpers
 
                 // This engine loads only the undo scripts and is used to decide on and run a
                 // rollback; upgrades use a second engine built with the normal scripts.
-                var dbUpResult = DeployChanges.To
+                var rollbackEngine = DeployChanges.To
                     .SqlDatabase(ConnectionStringHelper.GetCIConnectionString())
                     .WithDownGradeScriptsEmbeddedInAssembly(assembly)
                     .LogToConsole()
@@ -76,39 +76,39 @@ namespace DbUp.Helpers
                 var tryRevert = TryGetArgument(args, "-rollbacktopreviousbuild");
                 if (!string.IsNullOrWhiteSpace(tryRevert) && tryRevert.Trim().Equals("true", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    var currentCurrent = dbUpResult.GetCurrentVersion();
+                    var lastInstalledVersion = rollbackEngine.GetCurrentVersion();
 
                     // A journal with no recorded build means there is nothing to roll back.
-                    if (currentCurrent == null) return;
+                    if (lastInstalledVersion == null) return;
 
-                    var dbCurrentVersion = new Version(currentCurrent);
+                    var dbCurrentVersion = new Version(lastInstalledVersion);
 
 
                     if (dbCurrentVersion < currentVersion)
                     {
                         Console.WriteLine(
                             "No schema versions were found that matched [{0}], so no rollback is required. Last installed version was [{1}]",
-                            version, currentCurrent);
+                            version, lastInstalledVersion);
                         return;
                     }
                     if (dbCurrentVersion > currentVersion)
                     {
-                        dbUpResult.NewVersionNumber = version;
+                        rollbackEngine.NewVersionNumber = version;
                     }
                     else
                     {
-                        dbUpResult.NewVersionNumber = dbUpResult.GetPreviousVersion();
+                        rollbackEngine.NewVersionNumber = rollbackEngine.GetPreviousVersion();
                     }
                 }
                 else
                 {
-                    dbUpResult.NewVersionNumber = version;
+                    rollbackEngine.NewVersionNumber = version;
                 }
 
                 // Either a downgrade or an upgrade runs, never both, and either throws when it fails.
-                if (dbUpResult.IsDownGradeRequired())
+                if (rollbackEngine.IsDownGradeRequired())
                 {
-                    var downResult = dbUpResult.PerformDownUpgrade();
+                    var downResult = rollbackEngine.PerformDownUpgrade();
                     if (!downResult.Successful)
                     {
                         throw new Exception(string.Format("Execute Result: {0}", downResult.Error), downResult.Error);
@@ -116,15 +116,15 @@ namespace DbUp.Helpers
                 }
                 else
                 {
-                    var finalResult = DeployChanges.To
+                    var upgradeEngine = DeployChanges.To
                     .SqlDatabase(ConnectionStringHelper.GetCIConnectionString())
                     .WithScriptsEmbeddedInAssembly(assembly)
                     .LogToConsole()
                     .Build();
 
-                    finalResult.NewVersionNumber = version;
+                    upgradeEngine.NewVersionNumber = version;
 
-                    var result = finalResult.PerformUpgrade();
+                    var result = upgradeEngine.PerformUpgrade();
 
                     if (result.Successful)
                     {
