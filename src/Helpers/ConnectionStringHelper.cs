@@ -12,8 +12,8 @@ namespace DbUp.Helpers
         {
             for (var i = 0; i < ConfigurationManager.ConnectionStrings.Count; i++)
             {
-                var connectionString = ConfigurationManager.ConnectionStrings[i].Name;
-                if (connectionString.ToLower().Contains("ciserver"))
+                var name = ConfigurationManager.ConnectionStrings[i].Name;
+                if (name.ToLower().Contains("ciserver"))
                 {
                     return ConfigurationManager.ConnectionStrings[i].ConnectionString;
                 }
