@@ -98,8 +98,8 @@ END");
                     }
                     // Server, database and login are taken back out of the connection string
                     // because sqlcmd receives them as separate arguments.
-                    var sqlConnection = new SqlConnectionStringBuilder(connectionString);
-                    sqlCmdRunner.Execute(masterScriptPath, sqlConnection.DataSource, sqlConnection.InitialCatalog, sqlConnection.UserID, sqlConnection.Password, MDFDataPath, LDFDataPath);
+                    var sqlConnectionBuilder = new SqlConnectionStringBuilder(connectionString);
+                    sqlCmdRunner.Execute(masterScriptPath, sqlConnectionBuilder.DataSource, sqlConnectionBuilder.InitialCatalog, sqlConnectionBuilder.UserID, sqlConnectionBuilder.Password, MDFDataPath, LDFDataPath);
                 }
                 // Scripts are journaled only after sqlcmd succeeds; an exception before this point
                 // leaves executed empty, so the failed result lists no scripts.
@@ -180,8 +180,8 @@ ROLLBACK TRAN
 END");
                         tw.Flush();
                     }
-                    var sqlConnection = new SqlConnectionStringBuilder(connectionString);
-                    sqlCmdRunner.Execute(masterScriptPath, sqlConnection.DataSource, sqlConnection.InitialCatalog, sqlConnection.UserID, sqlConnection.Password, MDFDataPath, LDFDataPath);
+                    var sqlConnectionBuilder = new SqlConnectionStringBuilder(connectionString);
+                    sqlCmdRunner.Execute(masterScriptPath, sqlConnectionBuilder.DataSource, sqlConnectionBuilder.InitialCatalog, sqlConnectionBuilder.UserID, sqlConnectionBuilder.Password, MDFDataPath, LDFDataPath);
                 }
 
                 // The journal is trimmed only after the undo batch has run, so a failed downgrade
